@@ -115,7 +115,10 @@ public class MainForm : Form {
             }
         }
     }
-    private string User() { return WindowsIdentity.GetCurrent().User.Value; }
+    private string User() {
+        try { return WindowsIdentity.GetCurrent().User.Value; }
+        catch (NotImplementedException) { return WindowsIdentity.GetCurrent().Name; }
+    }
     private string Backup(List<Entry> entries) {
         Directory.CreateDirectory(data);
         string path = Path.Combine(data, "backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N") + ".xml");

@@ -11,13 +11,12 @@ using Xunit;
 // Drives the windows as a user does: buttons by their text, message boxes and file dialogs answered while shown.
 public static class Ui {
     public static readonly string Repo = Up(AppDomain.CurrentDomain.BaseDirectory);
-    // test.runsettings gives the tests a HOME of their own; each run starts it empty but for the Desktop that Mono's file dialogs fall back to.
+    // test.runsettings gives the tests a HOME of their own, for Mono's registry and its file dialogs; these fall back to its Desktop.
     static Ui() {
-        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        if (Path.GetFileName(home) != "mcrtool-tests-home") throw new InvalidOperationException("Run the tests with test.runsettings.");
-        if (Directory.Exists(Path.Combine(home, ".mono"))) Directory.Delete(Path.Combine(home, ".mono"), true);
+        if (Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) != "mcrtool-tests-home") throw new InvalidOperationException("Run the tests with test.runsettings.");
         Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
     }
+    public static void ClearRegistry() { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software", false); }
     static string Up(string dir) { return Directory.Exists(Path.Combine(dir, "stubs")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/'))); }
 
     public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control {
