@@ -21,7 +21,6 @@ public class TasksTests : IDisposable {
         }
         Environment.SetEnvironmentVariable("MCRTOOL_TASKS", tasks);
         Environment.SetEnvironmentVariable("MCRTOOL_LAUNCHED", launched);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Ui.Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         main.Show();
         Ui.Click(main, "Планировщик");
         form = Ui.Opened<TasksForm>();
@@ -38,7 +37,7 @@ public class TasksTests : IDisposable {
     string Task(string name) { return Path.Combine(tasks, name + ".xml"); }
     void Select(string path) { List.Items.Cast<ListViewItem>().Single(i => i.Text == path).Selected = true; }
     List<string> Press(string button, string answer = "Yes", string file = null) {
-        return Ui.Answer(() => Ui.Click(form, button), answer, file, () => Status.StartsWith("Заданий"));
+        return Ui.Answer(() => Ui.Click(form, button), answer, file, _ => Status.StartsWith("Заданий"));
     }
 
     [Fact]
@@ -80,7 +79,7 @@ public class TasksTests : IDisposable {
     public void ExportWritesTheSelectedTasksXml() {
         string target = Path.Combine(Ui.Temp(), "task.xml");
         Select(@"\Updater");
-        Ui.Answer(() => Ui.Click(form, "Экспорт XML"), file: target, done: () => File.Exists(target));
+        Ui.Answer(() => Ui.Click(form, "Экспорт XML"), file: target, done: _ => File.Exists(target));
         Assert.Equal(File.ReadAllText(Task("Updater")), File.ReadAllText(target));
     }
 

@@ -15,6 +15,7 @@ public static class Ui {
     static Ui() {
         if (Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) != "mcrtool-tests-home") throw new InvalidOperationException("Run the tests with test.runsettings.");
         Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
     public static void ClearRegistry() { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software", false); }
     static string Up(string dir) { return Directory.Exists(Path.Combine(dir, "stubs")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/'))); }
@@ -29,10 +30,10 @@ public static class Ui {
     public static void Click(Control root, string text) { Find<Button>(root, b => b.Text == text).PerformClick(); }
     public static T Opened<T>() where T : Form { return Application.OpenForms.OfType<T>().Last(); }
 
-    // Runs the action and then waits for done; each message box is answered with the button named answer (else its only one),
+    // Runs the action and then waits for done, given the texts shown so far; each message box is answered with the button named answer (else its only one),
     // each file dialog with file, the topmost first. Mono fires no tick while one runs, so a click that may
     // show a dialog of its own is left to the message loop. Returns the texts of the message boxes shown.
-    public static List<string> Answer(Action action, string answer = "OK", string file = null, Func<bool> done = null) {
+    public static List<string> Answer(Action action, string answer = "OK", string file = null, Func<List<string>, bool> done = null) {
         List<string> shown = new List<string>();
         Timer timer = new Timer { Interval = 100 };
         timer.Tick += delegate {
@@ -48,7 +49,7 @@ public static class Ui {
             }
         };
         timer.Start();
-        try { action(); Until(done ?? (() => true)); } finally { timer.Dispose(); }
+        try { action(); Until(() => done == null || done(shown)); } finally { timer.Dispose(); }
         return shown;
     }
     public static void Until(Func<bool> done) {
