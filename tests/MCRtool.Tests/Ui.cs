@@ -30,9 +30,9 @@ public static class Ui {
     public static void Click(Control root, string text) { Find<Button>(root, b => b.Text == text).PerformClick(); }
     public static T Opened<T>() where T : Form { return Application.OpenForms.OfType<T>().Last(); }
 
-    // Runs the action and then waits for done, given the texts shown so far; each message box is answered with the button named answer (else its only one),
-    // each file dialog with file, the topmost first. Mono fires no tick while one runs, so a click that may
-    // show a dialog of its own is left to the message loop. Returns the texts of the message boxes shown.
+    // Runs the action, then waits for done, given the texts shown so far. Each message box is answered with the button named
+    // answer (else its only one), each file dialog with file, the topmost first. Mono fires no tick while one runs, so a click
+    // that may show a dialog of its own is left to the message loop. Returns the texts of the message boxes shown.
     public static List<string> Answer(Action action, string answer = "OK", string file = null, Func<List<string>, bool> done = null) {
         List<string> shown = new List<string>();
         Timer timer = new Timer { Interval = 100 };
