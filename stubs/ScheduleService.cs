@@ -22,9 +22,10 @@ namespace Schedule {
         public TaskFolder(string root, string path) {
             this.root = root;
             Path = path;
-            dir = System.IO.Path.Combine(root, path.Trim('\\').Replace('\\', System.IO.Path.DirectorySeparatorChar));
+            dir = Local(path);
             if (!Directory.Exists(dir)) throw new DirectoryNotFoundException(path);
         }
+        private string Local(string path) { return System.IO.Path.Combine(root, path.Trim('\\').Replace('\\', System.IO.Path.DirectorySeparatorChar)); }
         private string Child(string name) { return Path.TrimEnd('\\') + "\\" + name; }
         public List<TaskFolder> GetFolders(int flags) {
             List<TaskFolder> folders = new List<TaskFolder>();
@@ -40,7 +41,7 @@ namespace Schedule {
             return tasks;
         }
         public RegisteredTask GetTask(string path) {
-            string file = System.IO.Path.Combine(root, path.Trim('\\').Replace('\\', System.IO.Path.DirectorySeparatorChar) + ".xml");
+            string file = Local(path) + ".xml";
             if (!File.Exists(file)) throw new FileNotFoundException("Задание не найдено: " + path);
             return new RegisteredTask(path, file);
         }
