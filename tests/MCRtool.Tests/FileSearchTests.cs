@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-// File search (jobs 6 to 10), opened from the main window, over a small tree with a link to a folder and one to a file.
+// File search, opened from the main window, over a small tree with a link to a folder and one to a file.
 public class FileSearchTests : IDisposable {
     string tree = Ui.Temp(), launched = Path.Combine(Ui.Temp(), "launched.txt");
     string a, b, sum;

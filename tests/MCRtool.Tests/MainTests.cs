@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
-// The main window (jobs 1 to 4) as Main() starts it, against the current user's registry in the tests' own HOME.
+// The main window as Main() starts it, against the current user's registry in the tests' own HOME.
 public class MainTests : IDisposable {
     const string Sys = @"Software\Microsoft\Windows\CurrentVersion\Policies\System", Net = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
     string backups = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MCRtool-data");

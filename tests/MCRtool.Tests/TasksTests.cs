@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-// The Planner (jobs 11 to 15), opened from the main window, over a copy of stubs/tasks.
+// The Planner, opened from the main window, over a copy of stubs/tasks.
 public class TasksTests : IDisposable {
     string tasks = Ui.Temp(), launched = Path.Combine(Ui.Temp(), "launched.txt");
     string copies = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MCRtool-data", "tasks");
