@@ -59,13 +59,13 @@ public class MainForm : Form {
         Controls.Add(tools);
         Controls.Add(header);
 
-        string sys = @"Software\Microsoft\Windows\CurrentVersion\Policies\System";
-        string ex = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
-        Add(sys, "DisableTaskMgr", "Снять запрет Диспетчера задач");
-        Add(sys, "DisableRegistryTools", "Снять запрет редактора реестра");
+        string system = @"Software\Microsoft\Windows\CurrentVersion\Policies\System";
+        string explorer = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
+        Add(system, "DisableTaskMgr", "Снять запрет Диспетчера задач");
+        Add(system, "DisableRegistryTools", "Снять запрет редактора реестра");
         Add(@"Software\Policies\Microsoft\Windows\System", "DisableCMD", "Снять запрет командной строки");
-        Add(ex, "NoControlPanel", "Снять запрет Панели управления");
-        Add(ex, "NoRun", "Снять запрет окна «Выполнить»");
+        Add(explorer, "NoControlPanel", "Снять запрет Панели управления");
+        Add(explorer, "NoRun", "Снять запрет окна «Выполнить»");
         Add(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxyEnable", "Отключить ручной прокси текущего пользователя");
         Add(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", "AutoConfigURL", "Удалить адрес сценария настройки прокси (PAC)");
         Shown += delegate { Scan(); };
